@@ -9,7 +9,7 @@ namespace OdinsThread
     {
         public const string Guid = "talvira.valheim.odinsthread";
         public const string Name = "Odin's Thread";
-        public const string Version = "0.1.0";
+        public const string Version = BuildInfo.Version;
 
         internal static BepInEx.Logging.ManualLogSource Log;
         internal static HarmonyLib.Harmony Patcher;
