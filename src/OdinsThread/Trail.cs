@@ -110,10 +110,11 @@ namespace OdinsThread
         void Update()
         {
             Player player = Player.m_localPlayer;
-            // Losing the player breaks the thread and saves, since the world may be about to go.
+            // Losing the player breaks the thread and saves, since the world may be about to go. A
+            // destroyed player compares equal to null, so the reference itself is tested.
             if (player == null)
             {
-                if (_player != null)
+                if ((object)_player != null)
                 {
                     _player = null;
                     _breakNext = true;
