@@ -30,4 +30,23 @@ public class LoadTests : Host
         Assert.Empty(Harmony.GetPatchInfo(teleport).Prefixes);
         Assert.True(File.Exists(TrailFile()));
     }
+
+    [Fact]
+    public void DebugLog_writes_loads_saves_breaks_deaths_and_portal_trips()
+    {
+        Start();
+        Goto(100f, 0f, 0f);
+        Assert.DoesNotContain("Jumped", Output);
+
+        Plugin.DebugLog.Value = true;
+        Goto(0f, 0f, 0f);
+        var gate = new GameObject("Portal").AddComponent<TeleportWorld>();
+        gate.m_target = new Vector3(300f, 0f, 0f);
+        gate.Teleport(Me);
+        Frames(3);
+        Me.OnDeath();
+        foreach (string line in new[] { "Loaded 0 trail points from Astrid__Midgard_2a.thread.", "Jumped 100 m in one frame. The thread breaks.",
+            "Into a portal at (0, 0).", "Came out of a portal at (300, 0).", "Died at (300, 0). Marked.", "Saved 6 points (death)." })
+            Assert.Contains("[Info   : Odin's Thread] " + line, Output);
+    }
 }
