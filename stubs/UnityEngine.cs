@@ -87,13 +87,11 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
-        public string name;
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
 
         public GameObject(string name, params Type[] components)
         {
-            this.name = name;
             transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
             transform.gameObject = this;
             Components.Add(transform);
