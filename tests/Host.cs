@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using BepInEx;
 using OdinsThread;
 using UnityEngine;
@@ -37,13 +36,11 @@ public abstract class Host : IDisposable
     protected static Player Me => Player.m_localPlayer;
     protected static string TrailFile(string file = "Astrid__Midgard_2a.thread") => Path.Combine(Paths.ConfigPath, "OdinsThread", file);
 
-    protected Plugin Load() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-
-    /// <summary>The plug-in loaded, a character in a world at the origin, and one frame run.</summary>
-    protected Plugin Start(string character = "Astrid", string world = "Midgard", long uid = 42)
+    /// <summary>The plug-in loaded as the host loads it, Astrid in Midgard (UID 42) at the origin, and one frame run.</summary>
+    protected static Plugin Start()
     {
-        Plugin plugin = Load();
-        World.Login(character, character, world, uid, new Vector3(0f, 0f, 0f));
+        Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        World.Login("Astrid", "Astrid", "Midgard", 42, new Vector3(0f, 0f, 0f));
         Frames(1);
         return plugin;
     }

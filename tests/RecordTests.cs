@@ -6,7 +6,7 @@ namespace OdinsThread.Tests;
 
 public class RecordTests : Host
 {
-    const byte Start = TrailPoint.Start, Death = TrailPoint.Death, Portal = TrailPoint.Portal;
+    const byte NewPiece = TrailPoint.Start, Death = TrailPoint.Death, Portal = TrailPoint.Portal;
 
     [Fact]
     public void Walk_adds_a_point_each_spacing_and_thins_straight_runs()
@@ -17,7 +17,7 @@ public class RecordTests : Host
         Walk(40f, 0f);
         Walk(40f, 40f);
         Assert.Equal(3, Points.Count);
-        AssertAt(0, 0f, 0f, Start);
+        AssertAt(0, 0f, 0f, NewPiece);
         AssertAt(1, 40f, 0f, 0);
         AssertAt(2, 40f, 40f, 0);
 
@@ -33,19 +33,19 @@ public class RecordTests : Host
         Start();
         Walk(10f, 0f);
         Goto(100f, 0f, 0f);
-        AssertAt(2, 100f, 0f, Start);
+        AssertAt(2, 100f, 0f, NewPiece);
 
         Goto(100f, Character.DungeonHeight, 0f);
         Walk(100f, 20f);
         Goto(100f, 0f, 20f);
         Assert.Equal(4, Points.Count);
-        AssertAt(3, 100f, 20f, Start);
+        AssertAt(3, 100f, 20f, NewPiece);
 
         Me.m_intro = true;
         Walk(100f, 40f);
         Me.m_intro = false;
         Goto(100f, 0f, 41f);
-        AssertAt(4, 100f, 41f, Start);
+        AssertAt(4, 100f, 41f, NewPiece);
 
         Me.OnDeath();
         Walk(120f, 41f);
@@ -75,14 +75,14 @@ public class RecordTests : Host
         Assert.True(gate.Teleport(Me));
         Frames(3);
         AssertAt(2, 12f, 0f, Portal);
-        AssertAt(3, 500f, 500f, Start | Portal);
+        AssertAt(3, 500f, 500f, NewPiece | Portal);
 
         Assert.True(Me.TeleportTo(new Vector3(0f, 0f, 900f)));
         Assert.False(Me.TeleportTo(new Vector3(0f, 0f, 1500f)));
         Frames(3);
         Assert.Equal(6, Points.Count);
         AssertAt(4, 500f, 500f, 0);
-        AssertAt(5, 0f, 900f, Start);
+        AssertAt(5, 0f, 900f, NewPiece);
     }
 
     [Fact]
@@ -99,7 +99,7 @@ public class RecordTests : Host
         Goto(0f, Character.DungeonHeight, 0f);
         gate.Teleport(Me);
         Frames(3);
-        AssertAt(1, 800f, 0f, Start | Portal);
+        AssertAt(1, 800f, 0f, NewPiece | Portal);
 
         gate.m_target = new Vector3(0f, Character.DungeonHeight, 0f);
         gate.Teleport(Me);
@@ -107,7 +107,7 @@ public class RecordTests : Host
         Goto(0f, 0f, 0f);
         Assert.Equal(4, Points.Count);
         AssertAt(2, 800f, 0f, Portal);
-        AssertAt(3, 0f, 0f, Start);
+        AssertAt(3, 0f, 0f, NewPiece);
     }
 
     [Fact]
@@ -121,6 +121,6 @@ public class RecordTests : Host
 
         World.Spawn(new Vector3(12f, 0f, 0f));
         Frames(1);
-        AssertAt(3, 12f, 0f, Start);
+        AssertAt(3, 12f, 0f, NewPiece);
     }
 }
