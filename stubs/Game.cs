@@ -25,13 +25,13 @@ public static class World
     }
 
     /// <summary>A new local player in the world, the old one gone.</summary>
-    public static Player Spawn(Vector3 at)
+    public static void Spawn(Vector3 at)
     {
         if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
         var go = new GameObject("Player");
         go.transform.SetParent(Game.instance.transform, false);
         go.transform.position = at;
-        return Player.m_localPlayer = go.AddComponent<Player>();
+        Player.m_localPlayer = go.AddComponent<Player>();
     }
 
     public static void SkipDays(int days) => ZNet.instance.m_netTime += days * (double)EnvMan.instance.m_dayLengthSec;
