@@ -23,13 +23,13 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Call("Update");
             Call("LateUpdate");
-            foreach (Graphic g in Live().OfType<Graphic>().ToList())
+            foreach (Graphic g in Live().OfType<Graphic>())
                 if (g && g.gameObject.activeInHierarchy) g.Rebuild();
         }
 
         public static void Quit()
         {
-            foreach (Component c in Live().ToList()) if (c) Invoke(c, "OnApplicationQuit");
+            foreach (Component c in Live()) if (c) Invoke(c, "OnApplicationQuit");
             Reset();
         }
 
@@ -37,16 +37,16 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToList()) Object.Destroy(go);
-            Objects.Clear();
             Frames = 0;
             Time.time = Time.unscaledTime = Time.deltaTime = 0f;
         }
 
-        static IEnumerable<Component> Live() => Objects.ToList().SelectMany(go => go.Components.ToList());
+        /// <summary>A snapshot of every live component, so a frame may add or destroy objects.</summary>
+        static List<Component> Live() => Objects.SelectMany(go => go.Components).ToList();
 
         static void Call(string method)
         {
-            foreach (Component c in Live().ToList())
+            foreach (Component c in Live())
                 if (c && c.gameObject.activeInHierarchy) Invoke(c, method);
         }
 
