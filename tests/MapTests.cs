@@ -124,14 +124,16 @@ public class MapTests : Host
     }
 
     [Fact]
-    public void At_most_16000_quads_are_drawn_with_one_log_line()
+    public void At_most_16000_line_quads_are_drawn_with_one_log_line_and_later_markers_still_show()
     {
-        TrailStore.Save(TrailFile(), Enumerable.Range(0, 17000).Select(i => new TrailPoint { X = i % 100 * 2f, Z = i / 100 }).ToList());
+        TrailStore.Save(TrailFile(), Enumerable.Range(0, 17000)
+            .Select(i => new TrailPoint { X = i % 100 * 2f, Z = i / 100, Flags = i == 16999 ? TrailPoint.Death : (byte)0 }).ToList());
         Start();
         View();
         Walk(4f, 0f);
         Frames(1);
-        Assert.Equal(16000, Quads(true).Count);
+        Assert.Equal(16000, Quads(true, Gold).Count);
+        Assert.Equal(2, Quads(true, DeathRed).Count);
         Assert.Single(Output.Split('\n'), l => l.Contains("too busy to draw in full"));
     }
 

@@ -22,8 +22,8 @@ internal sealed class TrailGraphic : MaskableGraphic
     private const float RefreshSeconds = 5f;
 
     /// <summary>
-    /// Hard cap on quads per build. Past it the rest of the line is not drawn at this zoom; zooming in
-    /// draws it, so no point is lost.
+    /// Hard cap on quads per build, for the line and again for the markers. Past it the rest of the
+    /// line is not drawn at this zoom; zooming in draws it, so no point is lost.
     /// </summary>
     private const int MaxQuads = 16000;
 
@@ -118,6 +118,7 @@ internal sealed class TrailGraphic : MaskableGraphic
         _quads = 0;
         Vector2 prev = default;
         bool havePrev = false;
+        bool full = false;
 
         List<TrailPoint> points = trail.Points;
         for (int i = 0; i < points.Count; i++)
@@ -173,7 +174,7 @@ internal sealed class TrailGraphic : MaskableGraphic
             // one from the right place.
             prev = here;
 
-            if (!Clip(ref a, ref b, reach))
+            if (full || !Clip(ref a, ref b, reach))
             {
                 continue;
             }
@@ -182,12 +183,15 @@ internal sealed class TrailGraphic : MaskableGraphic
             colour.a = alpha;
             if (!AddSegment(vh, a, b, width, colour))
             {
-                // The cap is reached; every later segment would be refused too.
-                break;
+                // The cap is reached; every later segment would be refused too, so the rest of the
+                // loop only collects events.
+                full = true;
             }
         }
 
-        // Markers last, so they sit on top of the line.
+        // Markers last, so they sit on top of the line, with a cap of their own so a full line
+        // cannot crowd them out.
+        _quads = 0;
         float markRadius = Large ? 5f : 3.5f;
         for (int i = 0; i < _portals.Count; i++)
         {
@@ -242,7 +246,7 @@ internal sealed class TrailGraphic : MaskableGraphic
 
     /// <summary>
     /// Returns false once MaxQuads quads have gone into this build; _quads is reset at the start of
-    /// each build.
+    /// each build and again before the markers.
     /// </summary>
     private bool Quad(VertexHelper vh, Vector2 v0, Vector2 v1, Vector2 v2, Vector2 v3, Color colour)
     {
