@@ -32,9 +32,9 @@ namespace OdinsThread
         /// <summary>
         /// Flags are bits and can combine, e.g. 5 is a break that is also a portal end.
         /// </summary>
-        const byte BreakBefore = 1;   // no line is drawn from the point before
-        const byte Death = 2;         // a death is marked here
-        const byte Portal = 4;        // one end of a portal trip
+        const byte BreakBefore = TrailPoint.Start;   // no line is drawn from the point before
+        const byte Death = TrailPoint.Death;         // a death is marked here
+        const byte Portal = TrailPoint.Portal;       // one end of a portal trip
 
         /// <summary>Set by the TeleportWorld.Teleport patch while a portal teleport is being started.</summary>
         internal static bool PortalPending;
@@ -166,8 +166,7 @@ namespace OdinsThread
             }
 
             // While teleporting, positions are not recorded; only the arrival is.
-            bool tp = player.IsTeleporting();
-            if (tp)
+            if (player.IsTeleporting())
             {
                 _teleporting = true;
                 _lastFramePos = pos;
