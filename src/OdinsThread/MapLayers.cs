@@ -84,7 +84,7 @@ namespace OdinsThread
             rt.offsetMax = Vector2.zero;
 
             var layer = go.AddComponent<TrailGraphic>();
-            layer.Map = mapImage;
+            layer.MapImage = mapImage;
             layer.Large = large;
             return layer;
         }

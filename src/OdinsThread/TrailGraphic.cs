@@ -27,7 +27,7 @@ internal sealed class TrailGraphic : MaskableGraphic
     /// </summary>
     private const int MaxQuads = 16000;
 
-    internal RawImage Map;
+    internal RawImage MapImage;
     internal bool Large;
 
     private Rect _lastUv;
@@ -56,9 +56,9 @@ internal sealed class TrailGraphic : MaskableGraphic
     private void LateUpdate()
     {
         Trail trail = Trail.Instance;
-        if (Map == null || trail == null) return;
+        if (MapImage == null || trail == null) return;
 
-        Rect uv = Map.uvRect;
+        Rect uv = MapImage.uvRect;
         Vector2 size = rectTransform.rect.size;
 
         // Rebuilding the mesh is worth skipping when nothing changed. The fade still has to be
@@ -80,12 +80,12 @@ internal sealed class TrailGraphic : MaskableGraphic
 
         Trail trail = Trail.Instance;
         Minimap map = Minimap.instance;
-        if (trail == null || map == null || Map == null || trail.Points.Count == 0)
+        if (trail == null || map == null || MapImage == null || trail.Points.Count == 0)
         {
             return;
         }
 
-        Rect uv = Map.uvRect;
+        Rect uv = MapImage.uvRect;
         Rect rect = rectTransform.rect;
         // A zero-width or zero-height range would divide by zero in the scale factors below.
         if (uv.width <= 0f || uv.height <= 0f || rect.width <= 0f || rect.height <= 0f) return;
@@ -216,7 +216,7 @@ internal sealed class TrailGraphic : MaskableGraphic
         if (maxDays > 0)
         {
             // Not fully gone at the horizon: a faint line still says the path went on.
-            return Mathf.Lerp(1f, 0.15f, (float)days / maxDays);
+            return Mathf.Lerp(1f, 0.15f, days / maxDays);
         }
 
         // All time: a slow fade down to a floor, so old paths stay visible.
@@ -320,10 +320,9 @@ internal sealed class TrailGraphic : MaskableGraphic
         if (!ClipEdge(-dy, a.y - r.yMin, ref t0, ref t1)) return false;
         if (!ClipEdge(dy, r.yMax - a.y, ref t0, ref t1)) return false;
 
-        // b is computed from the unclipped a, so a must be kept before either end is moved.
-        Vector2 ac = a;
-        if (t1 < 1f) b = ac + new Vector2(dx, dy) * t1;
-        if (t0 > 0f) a = ac + new Vector2(dx, dy) * t0;
+        // Both ends are measured from the unclipped a, so b moves before a does.
+        if (t1 < 1f) b = a + new Vector2(dx, dy) * t1;
+        if (t0 > 0f) a = a + new Vector2(dx, dy) * t0;
         return true;
     }
 
