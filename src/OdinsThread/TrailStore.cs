@@ -18,7 +18,7 @@ internal static class TrailStore
 	/// </summary>
 	private const int FormatVersion = 1;
 
-	internal static string Folder => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "OdinsThread");
+	internal static string Folder => Path.Combine(BepInEx.Paths.ConfigPath, "OdinsThread");
 
 	/// <summary>Named from the character and the world, so one character's past never shadows another's.</summary>
 	internal static string PathFor(PlayerProfile profile, ZNet net)
@@ -46,18 +46,18 @@ internal static class TrailStore
 		// UID as well as name: worlds are recreated, and a recreated world must not inherit its
 		// predecessor's past.
 		string name = $"{Clean(file)}__{Clean(world)}_{net.GetWorldUID():x}.thread";
-		return System.IO.Path.Combine(Folder, name);
+		return Path.Combine(Folder, name);
 	}
 
 	internal static List<TrailPoint> Load(string path)
 	{
 		List<TrailPoint> points = new();
-		if (!System.IO.File.Exists(path))
+		if (!File.Exists(path))
 		{
 			return points;
 		}
 
-		using BinaryReader r = new(System.IO.File.OpenRead(path));
+		using BinaryReader r = new(File.OpenRead(path));
 		// A wrong header throws instead of returning empty, so a caller cannot mistake a foreign
 		// file for no trail.
 		if (r.ReadUInt32() != Magic)
@@ -97,12 +97,12 @@ internal static class TrailStore
 	/// <summary>Written to a neighbour and renamed into place, so a crash cannot leave half a file.</summary>
 	internal static void Save(string path, List<TrailPoint> points)
 	{
-		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+		Directory.CreateDirectory(Path.GetDirectoryName(path));
 
 		// The temporary file sits beside the target, in the same folder, so the rename stays on
 		// one volume.
 		string temp = path + ".tmp";
-		using (BinaryWriter w = new(System.IO.File.Create(temp)))
+		using (BinaryWriter w = new(File.Create(temp)))
 		{
 			w.Write(Magic);
 			w.Write(FormatVersion);
@@ -117,28 +117,28 @@ internal static class TrailStore
 		}
 
 		// File.Move does not overwrite, so an existing file is replaced instead; no backup is kept.
-		if (System.IO.File.Exists(path))
+		if (File.Exists(path))
 		{
-			System.IO.File.Replace(temp, path, null);
+			File.Replace(temp, path, null);
 		}
 		else
 		{
-			System.IO.File.Move(temp, path);
+			File.Move(temp, path);
 		}
 	}
 
 	internal static void Delete(string path)
 	{
-		if (System.IO.File.Exists(path))
+		if (File.Exists(path))
 		{
-			System.IO.File.Delete(path);
+			File.Delete(path);
 		}
 	}
 
 	private static string Clean(string s)
 	{
 		StringBuilder sb = new(s.Length);
-		char[] bad = System.IO.Path.GetInvalidFileNameChars();
+		char[] bad = Path.GetInvalidFileNameChars();
 		foreach (char c in s)
 		{
 			sb.Append(Array.IndexOf(bad, c) >= 0 ? '-' : c);
